@@ -250,7 +250,7 @@ namespace Elysium
 
         // Il manifest e' firmato in ECDSA P-256. Senza firma valida non si
         // scarica nulla.
-        private const string CHIAVE_PUBBLICA = "LI0nyVUJE1X0Z6X+0d+Wj0jnCa6ZkcTB9HOfLNYpts+mQC0OowZVLWM9LoGHkQiDRB+rwgm5Z/WCR7rVWPPqUA==";
+        private static readonly string CHIAVE_PUBBLICA = "LI0nyVUJE1X0Z6X+0d+Wj0jnCa6ZkcTB9HOfLNYpts+mQC0OowZVLWM9LoGHkQiDRB+rwgm5Z/WCR7rVWPPqUA==";
 
         private static string Sha256(byte[] hash)
         {
@@ -316,10 +316,10 @@ namespace Elysium
             // stream names.
             if (string.IsNullOrEmpty(rel) || rel.Contains("..") || rel.Contains(":")
                 || rel.StartsWith("/") || rel.StartsWith("\\")) return false;
-            string full = Path.GetFullPath(Path.Combine(radice, rel.Replace('/', '\\')));
+            string full = Path.GetFullPath(Path.Combine(radice, rel.Replace('/', Path.DirectorySeparatorChar)));
             // The trailing separator keeps a sibling folder such as "Game2" from passing as inside
             // root "Game".
-            if (!full.StartsWith(radice.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) return false;
+            if (!full.StartsWith(radice.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return false;
             // The running launcher can never be written through the file list; it changes only
             // through the "launcher" entry.
             return !string.Equals(full, Application.ExecutablePath, StringComparison.OrdinalIgnoreCase);
@@ -327,7 +327,7 @@ namespace Elysium
 
         private string Percorso(string rel)
         {
-            return Path.Combine(radice, rel.Replace('/', '\\'));
+            return Path.Combine(radice, rel.Replace('/', Path.DirectorySeparatorChar));
         }
 
         private string Indirizzo(string rel, string impronta)
