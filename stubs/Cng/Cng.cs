@@ -1,7 +1,6 @@
 // Controfigura di CNG (CngKey, ECDsaCng di System.Core), che Mono non implementa: solo cio' che
 // Aggiornamento.FirmaValida chiama, cioe' la verifica ECDSA P-256 su SHA-256 con una chiave
 // pubblica in formato ECCPUBLICBLOB. Il lavoro lo fa BouncyCastle.
-using System.IO;
 using Org.BouncyCastle.Asn1.Nist;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;

@@ -50,7 +50,7 @@ namespace Elysium.Tests
         {
             public readonly Cartella C = new Cartella();
             public readonly ServerProva S = new ServerProva();
-            public readonly List<Dati> File_ = new List<Dati>();
+            public readonly List<Dati> Elenco = new List<Dati>();
             public readonly Dati Manifest = new Dati { { "creato", "2026-12-01T10:00:00Z" } };
             public List<string> Stati;
             public Aggiornamento A;
@@ -59,7 +59,7 @@ namespace Elysium.Tests
             {
                 Directory.CreateDirectory(C["launcher"]);
                 Registro.Percorso = C["launcher/launcher.log"];
-                Manifest["file"] = File_;
+                Manifest["file"] = Elenco;
             }
 
             public void Locale(string rel, string testo)
@@ -76,7 +76,7 @@ namespace Elysium.Tests
                 x.Aggiungi(b, 0, b.Length);
                 var v = new Dati { { "p", rel }, { "h", x.Esadecimale() }, { "b", b.Length }, { "m", m },
                     { "s", BitConverter.ToString(SHA256.Create().ComputeHash(b)).Replace("-", "").ToLowerInvariant() } };
-                File_.Add(v);
+                Elenco.Add(v);
                 S.Metti("/file/" + rel, testo);
                 return v;
             }
@@ -84,9 +84,9 @@ namespace Elysium.Tests
             // Un giro intero di Avvia, come lo chiama Finestra; torna la fase finale.
             public string Giro(string firmati = null)
             {
-                byte[] dati = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(Manifest));
-                lock (S.File) S.File["/elysium.json"] = dati;
-                S.Metti("/elysium.json.sig", Firma.Di(firmati == null ? dati : Encoding.UTF8.GetBytes(firmati)));
+                string json = new JavaScriptSerializer().Serialize(Manifest);
+                S.Metti("/elysium.json", json);
+                S.Metti("/elysium.json.sig", Firma.Di(Encoding.UTF8.GetBytes(firmati ?? json)));
                 var stati = new List<string>();
                 A = new Aggiornamento(C.Percorso, new Configurazione { patch = S.Indirizzo }, (ev, d) =>
                 {
