@@ -149,7 +149,7 @@ namespace Microsoft.Web.WebView2.Core
             var fine = new CoreWebView2NavigationCompletedEventArgs { WebErrorStatus = CoreWebView2WebErrorStatus.HostNameNotResolved };
             Uri u;
             string cartella;
-            if (System.Uri.TryCreate(uri, UriKind.Absolute, out u) && cartelle.TryGetValue(u.Host, out cartella))
+            if (Uri.TryCreate(uri, UriKind.Absolute, out u) && cartelle.TryGetValue(u.Host, out cartella))
             {
                 string file = Path.Combine(cartella, Uri.UnescapeDataString(u.AbsolutePath).TrimStart('/'));
                 fine.IsSuccess = File.Exists(file);
