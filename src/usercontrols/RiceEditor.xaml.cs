@@ -2,8 +2,8 @@
  * Hosts a tab strip over a browser-hosted code editor page, keeping one editor model per tab
  * inside the page. Tab items come from settings, and every change to the list or to an item writes
  * them back. Selecting a tab runs script that creates that tab's model on first use, seeded from
- * its saved content, and switches the editor to it. The model then posts its text back on each
- * edit, and that text is stored as the selected tab's content. IsLoaded and EditorLoaded report
+ * its saved content, and switches the editor to it. The model then posts its id and text back on
+ * each edit, and that text is stored as that tab's content. IsLoaded and EditorLoaded report
  * when navigation to the page has completed.
  */
 using System;
@@ -117,9 +117,11 @@ namespace Elysium.usercontrols
 
         private void Editor_WebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs e)
         {
-            // Messages come from the change hook installed when a tab is selected. The text is
-            // stored on whichever tab is selected when the message arrives.
-            if (TabList.SelectedIndex >= 0) Items[TabList.SelectedIndex].Content = e.TryGetWebMessageAsString();
+            // Messages come from the change hook installed when a tab is selected, as [id, text].
+            // The text is stored on the tab with that id, which may no longer be the selected one.
+            var message = JsonConvert.DeserializeObject<string[]>(e.WebMessageAsJson);
+            var item = Items.FirstOrDefault(t => t.id == message[0]);
+            if (item != null) item.Content = message[1];
         }
 
         private void TabList_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -152,7 +154,7 @@ namespace Elysium.usercontrols
             string script = $@"
                 if (!models[{jsonId}]) {{
                     models[{jsonId}] = monaco.editor.createModel({jsonContent}, ""lua"")
-                    models[{jsonId}].onDidChangeContent(() => chrome.webview.postMessage(models[{jsonId}].getValue()))
+                    models[{jsonId}].onDidChangeContent(() => chrome.webview.postMessage([{jsonId}, models[{jsonId}].getValue()]))
                 }}
                 
                 editor.setModel(models[{jsonId}])

@@ -98,15 +98,16 @@ namespace Elysium.usercontrols
         }
         private void InitializeDirectory(string path)
         {
-            // Watches the whole working directory tree, with LastWrite as the only notify filter.
-            // Any event it raises triggers a full rebuild of the list.
+            // Watches the whole working directory tree for writes, and for names, so that deleted
+            // and renamed files are reported too. Any event it raises triggers a full rebuild of
+            // the list.
             FileSystemWatcher watcher = new FileSystemWatcher();
             watcher.Path = Path.GetFullPath("./");
             watcher.Changed += Watcher_Changed;
             watcher.Deleted += Watcher_Changed;
             watcher.Renamed += Watcher_Changed;
             watcher.Created += Watcher_Changed;
-            watcher.NotifyFilter = NotifyFilters.LastWrite;
+            watcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName | NotifyFilters.DirectoryName;
             watcher.Filter = "*.*";
             watcher.EnableRaisingEvents = true;
             watcher.IncludeSubdirectories = true;
@@ -133,9 +134,8 @@ namespace Elysium.usercontrols
                 Items.Clear();
                 foreach (string file in files)
                 {
-                    // The extension test is a substring match on the whole path, so a.lua.bak also
-                    // passes.
-                    if (file.Contains(".txt") || file.Contains(".lua"))
+                    // Only the file's own extension counts, so a.lua.bak does not pass.
+                    if (Path.GetExtension(file) == ".txt" || Path.GetExtension(file) == ".lua")
                     {
                         // Removing the scripts folder prefix leaves the relative name: with the
                         // folder C:\app\scripts\, the file C:\app\scripts\x\a.lua becomes x\a.lua.
@@ -149,16 +149,22 @@ namespace Elysium.usercontrols
         private void Load_Click(object sender, RoutedEventArgs e)
         {
             if (listbox.SelectedIndex == -1) { return; }
-            var script_text = ReadScript(Items[listbox.SelectedIndex].FullFilePath);
-            var prior_name = Items[listbox.SelectedIndex].FilePath;
+            // SelectedItem comes from the filtered view, whose indexes are not those of Items.
+            string script_text;
+            // A file removed since the list was built is skipped.
+            try { script_text = ReadScript(((ScriptListItem)listbox.SelectedItem).FullFilePath); } catch (IOException) { return; }
+            var prior_name = ((ScriptListItem)listbox.SelectedItem).FilePath;
             LoadToEditor(script_text);
         }
 
         private void LoadInNewTab_Click(object sender, RoutedEventArgs e)
         {
             if (listbox.SelectedIndex == -1) { return; }
-            var script_text = ReadScript(Items[listbox.SelectedIndex].FullFilePath);
-            var prior_name = Items[listbox.SelectedIndex].FilePath;
+            // SelectedItem comes from the filtered view, whose indexes are not those of Items.
+            string script_text;
+            // A file removed since the list was built is skipped.
+            try { script_text = ReadScript(((ScriptListItem)listbox.SelectedItem).FullFilePath); } catch (IOException) { return; }
+            var prior_name = ((ScriptListItem)listbox.SelectedItem).FilePath;
             LoadInNewTab(prior_name, script_text);
         }
 
