@@ -187,7 +187,8 @@ namespace Elysium
                 Stato("ready", null);
                 Registro.Scrivi("pronto: " + voci.Count + " file controllati, " + mancanti.Count + " scaricati");
             }
-            catch (OperationCanceledException) { }
+            // Only a cancel asked through Ferma or Avvia ends quietly; a client timeout is an error.
+            catch (OperationCanceledException) when (t.IsCancellationRequested) { }
             catch (Exception e)
             {
                 Registro.Scrivi("aggiornamento fallito: " + e);
@@ -397,7 +398,8 @@ namespace Elysium
                             Registro.Scrivi("scaricato " + v.p);
                             ok = true;
                         }
-                        catch (OperationCanceledException) { throw; }
+                        // A client timeout is retried like any other failure.
+                        catch (OperationCanceledException) when (t.IsCancellationRequested) { throw; }
                         catch (Exception e)
                         {
                             // Quanto contato per questo tentativo torna indietro.

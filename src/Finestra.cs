@@ -250,8 +250,10 @@ namespace Elysium
                     // A query string may already be present. Example: "…/feed" becomes
                     // "…/feed?lang=it", and "…/feed?a=1" becomes "…/feed?a=1&lang=it".
                     string url = cfg.notizie + (cfg.notizie.Contains("?") ? "&" : "?") + "lang=" + Uri.EscapeDataString(lingua);
+                    string chiesta = lingua;
                     string testo = await c.GetStringAsync(url);
-                    Manda("feed", new JavaScriptSerializer().DeserializeObject(testo));
+                    // A late answer for a language no longer chosen is dropped.
+                    if (chiesta == lingua) Manda("feed", new JavaScriptSerializer().DeserializeObject(testo));
                 }
             }
             catch (Exception e) { Registro.Scrivi("notizie: " + e.Message); }

@@ -159,6 +159,7 @@ namespace Elysium.Tests
         [InlineData("fuori", "percorso non ammesso nel manifest: ../x")]
         [InlineData("sha", "manca lo SHA-256 nel manifest: dati/nuovo.bin")]
         [InlineData("impronta", "impronta diversa")]
+        [InlineData("tempo", "aggiornamento fallito: System.Threading.Tasks.TaskCanceledException")]
         public void UnManifestRifiutatoNonCambiaNulla(string caso, string motivo)
         {
             using (var p = new Prova())
@@ -176,6 +177,7 @@ namespace Elysium.Tests
                     case "fuori": p.Voce("../x", "fuori dalla radice"); break;
                     case "sha": nuovo.Remove("s"); break;
                     case "impronta": p.S.Metti("/file/dati/nuovo.bin", "un file falso"); break;
+                    case "tempo": p.S.Muto = "/elysium.json"; break;
                 }
                 string prima = p.Gioco();
 

@@ -76,7 +76,7 @@ namespace Elysium.Tests
 
         public static object Aspetta(Func<object> cosa)
         {
-            for (var orologio = Stopwatch.StartNew(); orologio.Elapsed.TotalSeconds < 20; Thread.Sleep(50))
+            for (var orologio = Stopwatch.StartNew(); orologio.Elapsed.TotalSeconds < 30; Thread.Sleep(50))
             {
                 object r = cosa();
                 if (r != null && !false.Equals(r)) return r;

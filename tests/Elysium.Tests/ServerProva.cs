@@ -14,6 +14,8 @@ namespace Elysium.Tests
         public readonly Dictionary<string, byte[]> File = new Dictionary<string, byte[]>();
         public readonly List<string> Richieste = new List<string>();
         public readonly string Indirizzo;
+        // Una via a cui il server non risponde mai.
+        public string Muto;
 
         public ServerProva()
         {
@@ -44,6 +46,7 @@ namespace Elysium.Tests
                 try { c = ascolto.GetContext(); } catch { return; }
                 byte[] b;
                 lock (Richieste) Richieste.Add(c.Request.Url.PathAndQuery);
+                if (c.Request.Url.AbsolutePath == Muto) continue;
                 lock (File) File.TryGetValue(c.Request.Url.AbsolutePath, out b);
                 try
                 {
