@@ -150,10 +150,11 @@ namespace Elysium.usercontrols
         {
             if (listbox.SelectedIndex == -1) { return; }
             // SelectedItem comes from the filtered view, whose indexes are not those of Items.
+            var item = (ScriptListItem)listbox.SelectedItem;
             string script_text;
             // A file removed since the list was built is skipped.
-            try { script_text = ReadScript(((ScriptListItem)listbox.SelectedItem).FullFilePath); } catch (IOException) { return; }
-            var prior_name = ((ScriptListItem)listbox.SelectedItem).FilePath;
+            try { script_text = ReadScript(item.FullFilePath); } catch (IOException) { return; }
+            var prior_name = item.FilePath;
             LoadToEditor(script_text);
         }
 
@@ -161,10 +162,11 @@ namespace Elysium.usercontrols
         {
             if (listbox.SelectedIndex == -1) { return; }
             // SelectedItem comes from the filtered view, whose indexes are not those of Items.
+            var item = (ScriptListItem)listbox.SelectedItem;
             string script_text;
             // A file removed since the list was built is skipped.
-            try { script_text = ReadScript(((ScriptListItem)listbox.SelectedItem).FullFilePath); } catch (IOException) { return; }
-            var prior_name = ((ScriptListItem)listbox.SelectedItem).FilePath;
+            try { script_text = ReadScript(item.FullFilePath); } catch (IOException) { return; }
+            var prior_name = item.FilePath;
             LoadInNewTab(prior_name, script_text);
         }
 
