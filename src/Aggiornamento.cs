@@ -477,7 +477,7 @@ namespace Elysium
             var h = new HttpClient(new HttpClientHandler { AutomaticDecompression = DecompressionMethods.None,
                 AllowAutoRedirect = false });
             h.Timeout = tempo;
-            h.DefaultRequestHeaders.UserAgent.ParseAdd("Elysium/1.0.0.0");
+            h.DefaultRequestHeaders.UserAgent.ParseAdd("Elysium/" + Programma.VERSIONE);
             return h;
         }
 

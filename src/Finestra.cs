@@ -44,7 +44,7 @@ namespace Elysium
             cartella = Path.Combine(radice, "launcher");
             Directory.CreateDirectory(cartella);
             Registro.Percorso = Path.Combine(cartella, "launcher.log");
-            Registro.Scrivi("avvio, versione 1.0.0.0, cartella " + radice);
+            Registro.Scrivi("avvio, versione " + Programma.VERSIONE + ", cartella " + radice);
 
             cfg = Configurazione.Leggi(Path.Combine(cartella, "launcher.json"));
             lingua = LinguaSalvata() ?? cfg.lingua;
@@ -145,7 +145,7 @@ namespace Elysium
                     // ahead of the queued messages flushed below.
                     paginaPronta = true;
                     Manda("ready", new Dictionary<string, object> {
-                        { "version", "1.0.0.0".Substring(0, "1.0.0.0".LastIndexOf('.')) },
+                        { "version", Programma.VERSIONE.Substring(0, Programma.VERSIONE.LastIndexOf('.')) },
                         { "name", cfg.nome },
                         { "language", lingua },
                         { "languages", Lingue() }
@@ -246,7 +246,7 @@ namespace Elysium
                 using (var c = new HttpClient())
                 {
                     c.Timeout = TimeSpan.FromSeconds(8);
-                    c.DefaultRequestHeaders.UserAgent.ParseAdd("Elysium/1.0.0.0");
+                    c.DefaultRequestHeaders.UserAgent.ParseAdd("Elysium/" + Programma.VERSIONE);
                     // A query string may already be present. Example: "…/feed" becomes
                     // "…/feed?lang=it", and "…/feed?a=1" becomes "…/feed?a=1&lang=it".
                     string url = cfg.notizie + (cfg.notizie.Contains("?") ? "&" : "?") + "lang=" + Uri.EscapeDataString(lingua);
