@@ -33,7 +33,6 @@ namespace Elysium
         private bool paginaPronta;
         private float zoom = 1f;
         private readonly List<string> inAttesa = new List<string>();
-        private readonly Dictionary<string, string> ultimi = new Dictionary<string, string>();
 
         [DllImport("user32.dll")] private static extern bool ReleaseCapture();
         [DllImport("user32.dll")] private static extern IntPtr SendMessage(IntPtr h, int msg, IntPtr w, IntPtr l);
@@ -93,14 +92,13 @@ namespace Elysium
             }
 
             controllo = await ambiente.CreateCoreWebView2ControllerAsync(Handle);
-            var ct = controllo;
-            ct.Bounds = ClientRectangle;
-            ct.DefaultBackgroundColor = Color.FromArgb(17, 13, 9);
+            controllo.Bounds = ClientRectangle;
+            controllo.DefaultBackgroundColor = Color.FromArgb(17, 13, 9);
             // The same zoom is applied to the page, so its 1300x825 layout fills the reduced
             // client area.
-            ct.ZoomFactor = zoom;
+            controllo.ZoomFactor = zoom;
 
-            web = ct.CoreWebView2;
+            web = controllo.CoreWebView2;
             web.ProcessFailed += (o, e) => Registro.Scrivi("WebView2 si e' fermato: " + e.ProcessFailedKind);
             web.NavigationCompleted += (o, e) => { if (!e.IsSuccess) Registro.Scrivi("pagina non caricata: " + e.WebErrorStatus); };
 
@@ -189,16 +187,16 @@ namespace Elysium
                     break;
 
                 case "link":
-                    string zona = m.TryGetValue("chiave", out o2) ? o2 as string : null;
+                    string chiave = m.TryGetValue("chiave", out o2) ? o2 as string : null;
                     string indirizzo;
-                    if (zona != null && cfg.link.TryGetValue(zona, out indirizzo))
+                    if (chiave != null && cfg.link.TryGetValue(chiave, out indirizzo))
                     {
                         ApriFuori(indirizzo);
                     }
-                    else if (zona != null)
+                    else if (chiave != null)
                     {
                         // Il footer chiede per indirizzo quando non ha una chiave.
-                        ApriFuori(zona);
+                        ApriFuori(chiave);
                     }
                     break;
 
@@ -334,12 +332,9 @@ namespace Elysium
     {
         public static string Script(Dictionary<string, string> link)
         {
-            var scelte = new Dictionary<string, object>();
-            foreach (var c in link) scelte[c.Key] = c.Value;
-
             // Serialized as JSON, so the configured links reach the page as a JavaScript object
             // literal.
-            string scelteJson = new JavaScriptSerializer().Serialize(scelte);
+            string scelteJson = new JavaScriptSerializer().Serialize(link);
 
             // The script replays the last value of each event to late subscribers, so a handler
             // registered after "ready" still receives it. Mousedown on buttons, links and inputs
@@ -378,7 +373,7 @@ namespace Elysium
         }
     }
 
-    /// <summary>I campi di un elemento di manifest.txt cosi' come li rilegge la deserializzazione.</summary>
+    /// <summary>I campi di un elemento di elysium.json, con le chiavi del manifest.</summary>
     internal sealed class VoceManifest
     {
         public string p, h, s;
