@@ -122,7 +122,7 @@ namespace Elysium
                     // Se la data e la dimensione sono quelle di prima si
                     // ricicla l'impronta senza rileggere; altrimenti calcolo
                     // e memorizzo.
-                    string h = null;
+                    string h;
                     Dictionary<string, object> prima;
                     // The stored hash is reused only when both size and write time match. The
                     // whole size is then credited at once because no bytes are read.
@@ -253,7 +253,7 @@ namespace Elysium
         // scarica nulla.
         private static readonly string CHIAVE_PUBBLICA = "LI0nyVUJE1X0Z6X+0d+Wj0jnCa6ZkcTB9HOfLNYpts+mQC0OowZVLWM9LoGHkQiDRB+rwgm5Z/WCR7rVWPPqUA==";
 
-        private static string Sha256(byte[] hash)
+        private static string Esadecimale(byte[] hash)
         {
             // 32 bytes give 64 lowercase hex digits with no dashes.
             return BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
@@ -262,7 +262,7 @@ namespace Elysium
         private static string Sha256Obbligatorio(Dictionary<string, object> d)
         {
             string h = d.ContainsKey("s") ? d["s"] as string : null;
-            // Must be 64 characters. It is lowercased to match the output of Sha256.
+            // Must be 64 characters. It is lowercased to match the output of Esadecimale.
             if (h == null || h.Length != 64) throw new InvalidDataException("manca lo SHA-256 nel manifest: " + d["p"]);
             return h.ToLowerInvariant();
         }
@@ -367,12 +367,11 @@ namespace Elysium
                     Interlocked.Increment(ref indice);
                     for (int tentativo = 1; ; tentativo++)
                     {
-                        Action<int> avanti = null;
                         long contati = 0;
                         bool ok = false;
                         try
                         {
-                            await ScaricaUno(h, v, avanti = n2 =>
+                            await ScaricaUno(h, v, n2 =>
                             {
                                 contati += n2;
                                 long visti = Interlocked.Add(ref fatti, n2);
@@ -437,7 +436,7 @@ namespace Elysium
                 using (var sha = SHA256.Create())
                 {
                     using (var origine = await risposta.Content.ReadAsStreamAsync())
-                    using (var out_ = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 65536))
+                    using (var destinazione = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 65536))
                     {
                         var buf = new byte[65536];
                         int n;
@@ -445,14 +444,14 @@ namespace Elysium
                         {
                             hash.Aggiungi(buf, 0, n);
                             sha.TransformBlock(buf, 0, n, null, 0);
-                            await out_.WriteAsync(buf, 0, n, t);
+                            await destinazione.WriteAsync(buf, 0, n, t);
                             letti += n;
                             avanti(n);
                         }
                     }
                     // An empty final block is needed before Hash can be read.
                     sha.TransformFinalBlock(new byte[0], 0, 0);
-                    impronta = Sha256(sha.Hash);
+                    impronta = Esadecimale(sha.Hash);
                 }
                 // All three must agree: byte count, xxh64 and SHA-256. A local check compares only
                 // xxh64, so SHA-256 is enforced only on download.
@@ -501,7 +500,7 @@ namespace Elysium
                 var hash = new Xxh64();
                 hash.Aggiungi(dati, 0, dati.Length);
                 string sha;
-                using (var a = SHA256.Create()) sha = Sha256(a.ComputeHash(dati));
+                using (var a = SHA256.Create()) sha = Esadecimale(a.ComputeHash(dati));
                 if (dati.Length != v.b || hash.Esadecimale() != v.h || sha != v.s)
                     throw new InvalidDataException("launcher nuovo: impronta diversa");
                 // Written only after all three checks pass. The whole file is held in memory.
