@@ -17,10 +17,10 @@ namespace Elysium
         private readonly byte[] resto = new byte[32];
 
         public Xxh64 () {
-            v1 = 6983438078262162902UL;
+            v1 = unchecked(P1 + P2);
             v2 = P2;
             v3 = 0UL;
-            v4 = 7046029288634856825UL;
+            v4 = unchecked(0UL - P1);
         }
 
         
