@@ -52,10 +52,9 @@ namespace Elysium {
           Application.Run(new Finestra());
         } catch (Exception e) {
           Registro.Scrivi("errore fatale: " + e);
-          System.Windows.Forms.MessageBox.Show(
+          MessageBox.Show(
               "Il launcher di Elysium non riesce ad avviarsi:\n" + e.Message,
-              "Elysium", System.Windows.Forms.MessageBoxButtons.OK,
-              System.Windows.Forms.MessageBoxIcon.Error);
+              "Elysium", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
       }
     }
