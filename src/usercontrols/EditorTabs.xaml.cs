@@ -71,8 +71,8 @@ namespace Elysium.usercontrols
 
         private void removetab_Click(object sender, RoutedEventArgs e)
         {
-            var thing = (sender as Button).DataContext as TabEditorItem;
-            _Items.Remove(thing);
+            var item = (sender as Button).DataContext as TabEditorItem;
+            _Items.Remove(item);
         }
 
         private void EditTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -197,9 +197,9 @@ namespace Elysium.usercontrols
         {
             return await this.ace.GetText();
         }
-        public void SetText(string x)
+        public void SetText(string text)
         {
-            ace.SetText(x);
+            ace.SetText(text);
         }
         public void LoadScriptToNewTab(string scriptname, string content)
         {

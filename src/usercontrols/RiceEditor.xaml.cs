@@ -77,7 +77,7 @@ namespace Elysium.usercontrols
 
         public async Task ClearText()
         {
-            if (TabList.SelectedIndex >= 0) await Editor.CoreWebView2.ExecuteScriptAsync($"setText(\"\")");
+            if (TabList.SelectedIndex >= 0) await Editor.CoreWebView2.ExecuteScriptAsync("setText(\"\")");
         }
 
         private async void _initialize()

@@ -154,7 +154,6 @@ namespace Elysium.usercontrols
             string script_text;
             // A file removed since the list was built is skipped.
             try { script_text = ReadScript(item.FullFilePath); } catch (IOException) { return; }
-            var prior_name = item.FilePath;
             LoadToEditor(script_text);
         }
 
@@ -166,8 +165,7 @@ namespace Elysium.usercontrols
             string script_text;
             // A file removed since the list was built is skipped.
             try { script_text = ReadScript(item.FullFilePath); } catch (IOException) { return; }
-            var prior_name = item.FilePath;
-            LoadInNewTab(prior_name, script_text);
+            LoadInNewTab(item.FilePath, script_text);
         }
 
 
@@ -176,10 +174,10 @@ namespace Elysium.usercontrols
         /// </summary>
         private string ReadScript(string path)
         {
-            using (FileStream File = new FileStream(path, FileMode.Open, FileAccess.Read))
-            using (StreamReader Reader = new StreamReader(File, Encoding.UTF8))
+            using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read))
+            using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
             {
-                return Reader.ReadToEnd();
+                return reader.ReadToEnd();
             }
         }
         /// <summary>
