@@ -134,8 +134,8 @@ namespace Elysium
             try { m = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(e.TryGetWebMessageAsString()); }
             catch { return; }
 
-            object o2;
-            string cmd = m.TryGetValue("cmd", out o2) ? o2 as string : null;
+            object v;
+            string cmd = m.TryGetValue("cmd", out v) ? v as string : null;
             switch (cmd)
             {
                 case "pronto":
@@ -187,7 +187,7 @@ namespace Elysium
                     break;
 
                 case "link":
-                    string chiave = m.TryGetValue("chiave", out o2) ? o2 as string : null;
+                    string chiave = m.TryGetValue("chiave", out v) ? v as string : null;
                     string indirizzo;
                     if (chiave != null && cfg.link.TryGetValue(chiave, out indirizzo))
                     {
@@ -201,7 +201,7 @@ namespace Elysium
                     break;
 
                 case "lingua":
-                    string codice = m.TryGetValue("codice", out o2) ? o2 as string : null;
+                    string codice = m.TryGetValue("codice", out v) ? v as string : null;
                     // Only codes with a matching file in web/lang are accepted, so lingua.txt only
                     // ever holds one of those names.
                     if (codice != null && Lingue().Contains(codice))
